@@ -411,9 +411,8 @@ namespace CustomControls
             if (m_prev_CurCell == null)
                 return;
 
-            // The saved cell is restored only when it was on row 0; the column index is used as
-            // saved, which throws if it is past the current column count.
-            if (m_prev_CurCell.Value.Key == 0)
+            // The saved cell is restored only while its row and column still exist.
+            if (m_prev_CurCell.Value.Key < Rows.Count && m_prev_CurCell.Value.Value < Columns.Count)
                 CurrentCell = Rows[m_prev_CurCell.Value.Key].Cells[m_prev_CurCell.Value.Value];
         }
 
@@ -448,8 +447,8 @@ namespace CustomControls
         {
             protected override object GetValue(int rowIndex)
             {
-                // Shows the zero-based row index in the row header, so the first row reads 0.
-                return rowIndex.ToString(CultureInfo.CurrentUICulture);
+                // Shows the row number in the row header, so the first row reads 1.
+                return (rowIndex + 1).ToString(CultureInfo.CurrentUICulture);
             }
         }
 
@@ -503,11 +502,12 @@ namespace CustomControls
 
             set
             {
+                // A null value (no saved layout yet) changes nothing.
                 if (value != null)
+                {
                     DataGlobalColumns = value;
-                // Load reads value.Columns directly, so a null value throws here even though the
-                // assignment above is guarded.
-                ColumnsData.Load(value, this);
+                    ColumnsData.Load(value, this);
+                }
             }
         }
 
