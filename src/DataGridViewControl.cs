@@ -170,6 +170,8 @@ namespace CustomControls
                         Alignment = DataGridViewContentAlignment.MiddleLeft
                     }
                 };
+                // Rows that binding has already made get the same header cell.
+                foreach (DataGridViewRow it in Rows) it.HeaderCell = (DataGridViewRowHeaderCell)RowTemplate.HeaderCell.Clone();
             }
             // Subscribing after the columns are replaced means the header menu is attached to
             // later column changes, not to this initial rebuild.

@@ -72,9 +72,9 @@ namespace CustomControls
 			}
 		}
 		/// <summary>
-		/// Captured at construction; restores post here.
+		/// Captured at construction, or the thread pool's when the thread has none; restores post here.
 		/// </summary>
-		private System.Threading.SynchronizationContext _synkContext = System.Threading.SynchronizationContext.Current;
+		private System.Threading.SynchronizationContext _synkContext = System.Threading.SynchronizationContext.Current ?? new System.Threading.SynchronizationContext();
 
 	}
 }

@@ -74,6 +74,7 @@ public class DataGridViewControlTests
                 using (Form form = new Form())
                 {
                     DataGridViewControl grid = Grid(form, 3);
+                    Assert.Equal("1", grid.Rows[0].HeaderCell.Value);
                     form.Show();
                     Assert.True(grid.RowHeadersVisible);
                     Assert.Equal(60, grid.RowHeadersWidth);
@@ -246,6 +247,15 @@ public class DataGridViewControlTests
             column.Visible = true;
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.ElapsedMilliseconds < 300) Application.DoEvents();
+            Assert.False(column.Visible);
+
+            // Made on a thread with no synchronization context, it restores all the same.
+            System.Threading.Thread thread = new System.Threading.Thread(() => column = new DataGridViewTextBoxColumnExt());
+            thread.Start();
+            thread.Join();
+            column.VisibleExt = false;
+            column.Visible = true;
+            System.Threading.Thread.Sleep(300);
             Assert.False(column.Visible);
         }
     }
