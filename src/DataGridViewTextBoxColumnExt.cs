@@ -24,11 +24,11 @@ namespace CustomControls
 				if (value != this.VisibleExt)
 				{
 					this.Disposed += new EventHandler(DataGridViewTextBoxColumnExt_Disposed);
-					System.Threading.ThreadStart d = () =>
+					System.Threading.ThreadStart restore = () =>
 						{
 							System.Threading.Thread.Sleep(20);
 
-							_synkContext.Post(__ =>
+							_syncContext.Post(__ =>
 							{
 								lock (syncObj)
 								{
@@ -43,8 +43,7 @@ namespace CustomControls
 							}, null);
 						};
 
-					System.Threading.Thread T = new System.Threading.Thread(d);
-					T.Start();
+					new System.Threading.Thread(restore).Start();
 				}
 			}
 		}
@@ -74,7 +73,7 @@ namespace CustomControls
 		/// <summary>
 		/// Captured at construction, or the thread pool's when the thread has none; restores post here.
 		/// </summary>
-		private System.Threading.SynchronizationContext _synkContext = System.Threading.SynchronizationContext.Current ?? new System.Threading.SynchronizationContext();
+		private System.Threading.SynchronizationContext _syncContext = System.Threading.SynchronizationContext.Current ?? new System.Threading.SynchronizationContext();
 
 	}
 }
